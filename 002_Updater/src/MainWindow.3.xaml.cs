@@ -17,10 +17,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Updater.DataContractModels;
-using Updater.Enums;
-using Updater.Exceptions;
 using Updater.Localization;
-using Updater.Localization.Main;
 using Updater.UtilsClasses;
 
 namespace Updater

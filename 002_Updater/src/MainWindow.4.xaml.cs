@@ -72,7 +72,7 @@ namespace Updater
             var ruMonths = new[] { "ЯНВ", "ФЕВ", "МАР", "АПР", "МАЯ", "ИЮН", "ИЮЛ", "АВГ", "СЕН", "ОКТ", "НОЯ", "ДЕК" };
             var thMonths = new[] { "ม.ค.", "ก.พ.", "มี.ค.", "เม.ย.", "พ.ค.", "มิ.ย.", "ก.ค.", "ส.ค.", "ก.ย.", "ต.ค.", "พ.ย.", "ธ.ค." };
 
-            if (LangInfo.Lang == Languages.Ru)
+            if (LangInfo.Lang == Languages.Rus)
                 return string.Format("{0} {1}", parsedDate.Day, ruMonths[parsedDate.Month - 1]);
             if (LangInfo.Lang == Languages.Thai)
                 return string.Format("{0} {1}", parsedDate.Day, thMonths[parsedDate.Month - 1]);

@@ -1,6 +1,5 @@
 using K4os.Hash.xxHash;
 using Microsoft.Win32;
-using RaldaRa.Resources;
 using System;
 using System.ComponentModel;
 using System.IO.Compression;
@@ -11,7 +10,6 @@ using System.Windows.Controls;
 using System.Windows.Forms;
 using System.Windows.Media.Animation;
 using Updater.DataContractModels;
-using Updater.HelperClasses;
 using Updater.Localization;
 using MessageBox = System.Windows.MessageBox;
 using UserControl = System.Windows.Controls.UserControl;

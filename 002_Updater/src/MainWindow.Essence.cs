@@ -5,12 +5,10 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using Updater.DataContractModels;
-using Updater.Launcher.Essence;
 using Updater.Localization;
 using Updater.Models;
 using Updater.Properties;
 using Updater.UtilsClasses;
-using UpdaterOriginal;
 using WpfTabControl = System.Windows.Controls.TabControl;
 using WpfTextBox = System.Windows.Controls.TextBox;
 

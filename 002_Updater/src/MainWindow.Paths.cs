@@ -2,11 +2,9 @@ using System;
 using System.Windows;
 using System.Windows.Input;
 using Updater.DataContractModels;
-using Updater.Launcher.Essence;
 using Updater.Localization;
 using Updater.Properties;
 using Updater.UtilsClasses;
-using UpdaterOriginal;
 using WpfTextBox = System.Windows.Controls.TextBox;
 
 namespace Updater

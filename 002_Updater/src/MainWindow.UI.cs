@@ -1,9 +1,9 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using Updater.DataContractModels;
 using Updater.Localization;
 using Updater.Properties;
-using UpdaterOriginal;
 using WpfTextBox = System.Windows.Controls.TextBox;
 
 namespace Updater

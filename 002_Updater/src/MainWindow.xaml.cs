@@ -1,5 +1,4 @@
 using Updater.DataContractModels;
-using Updater.DataContractModels.Progress;
 using Updater.Localization;
 using Updater.Models;
 using Updater.UtilsClasses;
