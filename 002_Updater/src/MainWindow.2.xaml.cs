@@ -248,6 +248,7 @@ namespace Updater
                 InitializeComponent();
                 SetLanguage();
                 CreateCommands();
+                InitializeTrayIcon();
                 DataContext = this;
                 OnPropertyChanged("LauncherPath");
                 OnPropertyChanged("GameClientPath");

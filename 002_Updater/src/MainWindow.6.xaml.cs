@@ -37,11 +37,8 @@ namespace Updater
         /// </summary>
         private async void StartCheck()
         {
-            // The selected version picks the game root; when the combobox value is missing or not
-            // an integer, the default folder path is used.
-            string operationRoot = int.TryParse(VersionCombobox.SelectedValue?.ToString(), out int selectedVersion)
-                ? Path.GetFullPath(MainEntry.POE40 == selectedVersion ? MainEntry.FolderPath40 : MainEntry.FolderPath)
-                : Path.GetFullPath(MainEntry.FolderPath);
+            // The selected server's folder is the game root.
+            string operationRoot = Path.GetFullPath(ActiveGameRoot);
             // Waits at most one second for the per-root async lock; a null result means another
             // operation in this process already holds this root.
             var operationLock = await TryAcquireOperationRootLockAsync(operationRoot, TimeSpan.FromSeconds(1));
@@ -56,8 +53,8 @@ namespace Updater
 
             // Copied before the background task starts; the fallback lookup below may replace it
             // with the address that actually answered.
-            string patchUrl = _patchUrl;
-            CancellationToken token = _cancelTokenSource.Token;
+            string patchUrl = GetPatchPath();
+            CancellationToken token = _cts.Token;
 
             try
             {

@@ -49,10 +49,10 @@ namespace Updater.UtilsClasses
 
         /// <summary>
         /// The one-file rule: a missing file is broken; a file without CheckHash need only be
-        /// there; a CheckHash file is broken at another size and, with Full, at another XXH64. A
-        /// cache, when given, vouches for an unchanged file and learns each result.
+        /// there; a CheckHash file is broken at another size and, with Full, at another XXH64. The
+        /// cache learns each result, and vouches for an unchanged file only when trustCache is set.
         /// </summary>
-        public static bool IsFileBroken(string root, FileModel file, UpdateTypes type, FileVerificationCache cache, CancellationToken token, Action<CancellationToken> waitIfPaused = null)
+        public static bool IsFileBroken(string root, FileModel file, UpdateTypes type, FileVerificationCache cache, bool trustCache, CancellationToken token, Action<CancellationToken> waitIfPaused = null)
         {
             var info = new FileInfo(GetFilePath(root, file));
             if (!info.Exists)
@@ -69,7 +69,7 @@ namespace Updater.UtilsClasses
                 return true;
             }
 
-            if (type != UpdateTypes.Full || (cache != null && cache.TryAccept(root, file)))
+            if (type != UpdateTypes.Full || (trustCache && cache != null && cache.TryAccept(root, file)))
                 return false;
 
             if (string.Equals(new XxHash64().Get(info.FullName, token, waitIfPaused), file.Hash, StringComparison.OrdinalIgnoreCase))
