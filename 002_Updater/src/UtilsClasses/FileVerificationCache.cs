@@ -165,13 +165,20 @@ namespace Updater.UtilsClasses
 		private static string GetCachePath(string rootPath)
 		{
 			var appData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+			return Path.Combine(appData, "RaldaRa", "file-check-cache", GetRootKey(rootPath) + ".xml");
+		}
+
+		/// <summary>
+		/// The per-root file name key, shared with LocalPatchState.
+		/// </summary>
+		internal static string GetRootKey(string rootPath)
+		{
 			// "C:\Game\" and "c:\game" normalize to the same string and so share one cache file.
 			var normalizedRoot = Path.GetFullPath(rootPath ?? string.Empty)
 				.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
 				.ToUpperInvariant();
 			// Hashing gives a fixed 64-character file name whatever the root path contains.
-			var rootHash = ComputeSha256(normalizedRoot);
-			return Path.Combine(appData, "RaldaRa", "file-check-cache", rootHash + ".xml");
+			return ComputeSha256(normalizedRoot);
 		}
 
 		private static string GetFullPath(string rootPath, FileModel file)

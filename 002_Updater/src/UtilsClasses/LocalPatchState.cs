@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Security.Cryptography;
 using System.Text;
 
 namespace Updater.UtilsClasses
@@ -38,19 +37,11 @@ namespace Updater.UtilsClasses
         }
 
         /// <summary>
-        /// Keyed like FileVerificationCache: the SHA-256 of the full, upper-cased root without a
-        /// trailing separator.
+        /// Keyed like FileVerificationCache, by the SHA-256 of the normalized root.
         /// </summary>
         private static string GetStatePath(string root)
         {
-            var normalizedRoot = Path.GetFullPath(root)
-                .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
-                .ToUpperInvariant();
-            using (var sha256 = SHA256.Create())
-            {
-                var rootHash = BitConverter.ToString(sha256.ComputeHash(Encoding.UTF8.GetBytes(normalizedRoot))).Replace("-", string.Empty).ToLowerInvariant();
-                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RaldaRa", "patch-state", rootHash + ".txt");
-            }
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RaldaRa", "patch-state", FileVerificationCache.GetRootKey(root) + ".txt");
         }
     }
 }

@@ -35,7 +35,12 @@ namespace Updater.UtilsClasses
             }
 
             foreach (var child in folder.Folders ?? new List<FolderModel>())
-                Collect(child, string.IsNullOrEmpty(savePath) ? child.Name : savePath + "\\" + child.Name, files);
+                Collect(child, JoinSavePath(savePath, child.Name), files);
+        }
+
+        private static string JoinSavePath(string savePath, string name)
+        {
+            return string.IsNullOrEmpty(savePath) ? name : savePath + "\\" + name;
         }
 
         /// <summary>
@@ -44,7 +49,7 @@ namespace Updater.UtilsClasses
         /// </summary>
         public static string GetFilePath(string root, FileModel file)
         {
-            return SafeFileSystem.GetChildPath(root, string.IsNullOrEmpty(file.SavePath) ? file.Name : file.SavePath + "\\" + file.Name);
+            return SafeFileSystem.GetChildPath(root, JoinSavePath(file.SavePath, file.Name));
         }
 
         /// <summary>
@@ -115,7 +120,7 @@ namespace Updater.UtilsClasses
             }
 
             foreach (var child in folder.Folders ?? new List<FolderModel>())
-                deleted += DeleteObsoleteFiles(child, root, savePath.Length == 0 ? child.Name : savePath + "\\" + child.Name, token);
+                deleted += DeleteObsoleteFiles(child, root, JoinSavePath(savePath, child.Name), token);
             return deleted;
         }
     }
