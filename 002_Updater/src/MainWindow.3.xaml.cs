@@ -200,8 +200,10 @@ namespace Updater
 
         private string QuoteArgument(string value)
         {
-            // Only embedded double quotes are escaped. Null becomes an empty quoted argument.
-            return "\"" + (value ?? string.Empty).Replace("\"", "\\\"") + "\"";
+            // Embedded double quotes are escaped, and trailing backslashes are doubled so that the
+            // last one does not escape the closing quote. Null becomes an empty quoted argument.
+            string escaped = (value ?? string.Empty).Replace("\"", "\\\"");
+            return "\"" + escaped + new string('\\', escaped.Length - escaped.TrimEnd('\\').Length) + "\"";
         }
 
         private async void Window_ContentRendered(object sender, EventArgs e)

@@ -361,9 +361,7 @@ namespace Updater
 
         public bool IsSearching
         {
-            // The getter returns the inverse of the stored flag. The setter stores the value as
-            // given, so reading back what was set gives the opposite.
-            get { return !_isSearching; }
+            get { return _isSearching; }
             set
             {
                 if (_isSearching != value)
