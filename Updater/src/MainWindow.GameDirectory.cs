@@ -217,7 +217,7 @@ namespace Updater
         private LocString _maintenanceStr = new LocString("Лаунчер находится на обслуживании. Скачайте патч с сайта.", "Updater is under maintenance. Please download the patch from the website.", "ลอนเชอร์อยู่ระหว่างการบำรุงรักษา โปรดดาวน์โหลดแพตช์จากเว็บไซต์");
 
         private readonly object _unpackingLock = new object();
-        private string _updateUrl = "https://launcher.example/client/updater/";
+        private string _updateUrl = PublicUpdaterUrl;
         private string _patchDownloadUrl = "";
         private string _archiveDownloadUrl = "";
         private string _savePath = string.Empty;
@@ -784,7 +784,7 @@ namespace Updater
 
             string userProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             if (!string.IsNullOrWhiteSpace(userProfile))
-                return Path.Combine(userProfile, "RaldaRa");
+                return Path.Combine(userProfile, DefaultGameDirectoryName);
 
             return string.Empty;
         }
@@ -794,7 +794,7 @@ namespace Updater
             try
             {
                 string parent = Path.GetFullPath(parentDirectory);
-                string child = Path.Combine(parent, "RaldaRa");
+                string child = Path.Combine(parent, DefaultGameDirectoryName);
                 return IsUnsafeGameDirectory(child) ? null : child;
             }
             catch
@@ -877,7 +877,7 @@ namespace Updater
             {
                 FileName = copiedLauncherPath,
                 WorkingDirectory = gameDirectory,
-                Arguments = "--game-dir " + QuoteArgument(gameDirectory),
+                Arguments = GameDirectoryArgument + " " + QuoteArgument(gameDirectory),
                 UseShellExecute = false
             };
 

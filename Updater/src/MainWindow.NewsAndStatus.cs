@@ -321,9 +321,9 @@ namespace Updater
             // Multiplying by 3 overflows int above 715827882, so larger counts clamp to
             // int.MaxValue. For example, 715827882 * 3 = 2147483646 still fits, while 715827883 *
             // 3 would wrap negative. 100 online is shown as "300 / max".
-            var weightedPlayers = visiblePlayers > 715827882
+            var weightedPlayers = visiblePlayers > int.MaxValue / DisplayedOnlineMultiplier
                 ? int.MaxValue
-                : visiblePlayers * 3;
+                : visiblePlayers * DisplayedOnlineMultiplier;
             code.Text = shortCode;
             name.Text = displayName;
             status.Text = GetServerStatusText(statusCode);

@@ -204,7 +204,7 @@ namespace Updater
         }
 
         public string UpdaterVersion { get { return DISPLAY_VERSION; } }
-        public string VersionText { get { return T("Версия", "Version", "เวอร์ชัน") + ": 1.21 (SG)"; } }
+        public string VersionText { get { return T("Версия", "Version", "เวอร์ชัน") + ": " + DISPLAY_VERSION + " (" + LauncherServerCode + ")"; } }
 
         public double ProgressFull
         {

@@ -103,7 +103,7 @@ namespace Updater
                 linkType.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, link, new object[] { workingDirectory });
                 // The shortcut passes the game directory explicitly. This makes
                 // GetConfiguredGameDirectory prefer it over saved settings on the next start.
-                linkType.InvokeMember("Arguments", BindingFlags.SetProperty, null, link, new object[] { "--game-dir " + QuoteArgument(workingDirectory) });
+                linkType.InvokeMember("Arguments", BindingFlags.SetProperty, null, link, new object[] { GameDirectoryArgument + " " + QuoteArgument(workingDirectory) });
                 linkType.InvokeMember("IconLocation", BindingFlags.SetProperty, null, link, new object[] { targetPath });
                 linkType.InvokeMember("Save", BindingFlags.InvokeMethod, null, link, null);
             }
@@ -180,7 +180,7 @@ namespace Updater
 
         private string GetLauncherStatePath()
         {
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RaldaRa", LauncherStateFileName);
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), LauncherStateDirectoryName, LauncherStateFileName);
         }
 
         /// <summary>
