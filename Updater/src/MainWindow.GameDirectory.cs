@@ -263,7 +263,7 @@ namespace Updater
                 _serverStatusRefreshTimer.Tick += ServerStatusRefreshTimer_Tick;
 
                 LangInfo.LanguageChanged += OnLanguageChangedGlobal;
-                DionTownButton.Style = (Style)FindResource("TabButtonActive");
+                HomeButton.Style = (Style)FindResource("TabButtonActive");
                 RefreshAllBindings();
                 ApplyHomeNews(null);
                 ApplyServerStatus(_cachedServerStatus);

@@ -528,7 +528,7 @@ namespace Updater
             OpenExternalLink("https://launcher.example/login");
         }
 
-        private void DionTown_Click(object sender, RoutedEventArgs e)
+        private void HomeButton_Click(object sender, RoutedEventArgs e)
         {
             ShowHomeTab();
         }
@@ -544,14 +544,14 @@ namespace Updater
             AuthContent.Visibility = Visibility.Collapsed;
             NewsContent.Visibility = Visibility.Collapsed;
             SettingsContent.Visibility = Visibility.Collapsed;
-            DionTownButton.Style = (Style)FindResource("TabButtonActive");
+            HomeButton.Style = (Style)FindResource("TabButtonActive");
             NewsButton.Style = (Style)FindResource("TabButton");
             SettingsButton.Style = (Style)FindResource("TabButton");
             // Focus is deferred to Input priority so it applies after the visibility changes have
             // been laid out.
             Dispatcher.BeginInvoke(new Action(() =>
             {
-                DionTownButton.Focus();
+                HomeButton.Focus();
             }), DispatcherPriority.Input);
         }
 
@@ -561,7 +561,7 @@ namespace Updater
             AuthContent.Visibility = Visibility.Collapsed;
             NewsContent.Visibility = Visibility.Visible;
             SettingsContent.Visibility = Visibility.Collapsed;
-            DionTownButton.Style = (Style)FindResource("TabButton");
+            HomeButton.Style = (Style)FindResource("TabButton");
             NewsButton.Style = (Style)FindResource("TabButtonActive");
             SettingsButton.Style = (Style)FindResource("TabButton");
             var locale = NewsLangCode;
@@ -589,7 +589,7 @@ namespace Updater
             AuthContent.Visibility = Visibility.Collapsed;
             NewsContent.Visibility = Visibility.Collapsed;
             SettingsContent.Visibility = Visibility.Visible;
-            DionTownButton.Style = (Style)FindResource("TabButton");
+            HomeButton.Style = (Style)FindResource("TabButton");
             NewsButton.Style = (Style)FindResource("TabButton");
             SettingsButton.Style = (Style)FindResource("TabButtonActive");
             RadioRus.IsChecked = LangInfo.Lang == Languages.Rus;
