@@ -33,7 +33,7 @@ namespace Updater
     public partial class MainWindow : Window, INotifyPropertyChanged
     {
         /// <summary>
-        /// Proceeds the client check
+        /// Verifies the active client's files and offers to download the broken ones again.
         /// </summary>
         private async void StartCheck()
         {
@@ -100,7 +100,7 @@ namespace Updater
 
                         Dispatcher.Invoke(() =>
                         {
-                            return Info = _checkFiles;
+                            Info = _checkFiles;
                         });
 
                         var brokenFiles = CheckFiles(allFilesInfo, operationRoot, UpdateTypes.Full, token);

@@ -22,9 +22,9 @@ namespace Updater.UtilsClasses
             }
 
 
-            foreach (var i in files)
+            foreach (var file in files)
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(UpdateUtils.GetFilePath(destination, i)));
+                Directory.CreateDirectory(Path.GetDirectoryName(UpdateUtils.GetFilePath(destination, file)));
             }
 
         }
