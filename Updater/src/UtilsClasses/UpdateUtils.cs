@@ -16,7 +16,7 @@ namespace Updater.UtilsClasses
         /// <summary>
         /// Every file of the manifest tree, each with SavePath set to its folder path below the
         /// root (empty for root files). The root folder, named rootName, is not part of the path.
-        /// Both update types list the whole tree; they differ in how CheckFile checks a file.
+        /// Both update types list the whole tree; they differ in how IsFileBroken checks a file.
         /// </summary>
         public static List<FileModel> GetAllFileInfos(FolderModel folder, UpdateTypes type, string rootName)
         {
